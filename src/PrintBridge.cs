@@ -23,8 +23,10 @@ public sealed class PrintBridge : IDisposable {
         this.paper = paper;
         // Bound to loopback only, so other machines cannot connect.
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        // A body that arrives slower than this is dropped by the listener.
-        listener.TimeoutManager.EntityBody = TimeSpan.FromSeconds(10);
+        // A body that arrives slower than this is dropped by the listener. Mono's listener has no
+        // TimeoutManager and throws NotImplementedException, so there it runs without one.
+        try { listener.TimeoutManager.EntityBody = TimeSpan.FromSeconds(10); }
+        catch (NotImplementedException) { }
         try {
             listener.Start();
         } catch {
