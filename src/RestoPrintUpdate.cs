@@ -5,7 +5,7 @@ using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 
-internal static class RestoPrintUpdate
+public static class RestoPrintUpdate
 {
     const string fileName = "RestoPrint.exe";
 
