@@ -4,6 +4,10 @@ using System.Net;
 using System.Text;
 using Xunit;
 
+// Mono's PrinterSettings.InstalledPrinters is not safe to call from two threads at once, and the window
+// and bridge tests both reach it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // Through a PrintBridge on its own port with the RestoThermal queue that stubs/setup.sh adds to CUPS.
 public class BridgeTests
 {
