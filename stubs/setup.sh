@@ -9,8 +9,6 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $packages
 fi
-# CUPS refuses file: devices unless told otherwise; the queue prints to file:///dev/null.
-grep -qx 'FileDevice Yes' /etc/cups/cups-files.conf || echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
 running() { lpstat -r 2>/dev/null | grep -qx "scheduler is running"; }
 if ! running; then
     cupsd
