@@ -54,7 +54,7 @@ public static class RestoRawPrint {
     // One RAW job on the Windows queue; returns the spooler's job id.
     public static int Send(string queue, byte[] data) {
         IntPtr printer;
-        if (!OpenPrinter(queue, out printer, IntPtr.Zero)) { throw new Win32Exception(Marshal.GetLastWin32Error()); }
+        Check(OpenPrinter(queue, out printer, IntPtr.Zero));
         try {
             int job = StartDocPrinter(printer, 1, new DocInfo1 { DocName = "RestoPrint", DataType = "RAW" });
             Check(job != 0);
