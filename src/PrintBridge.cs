@@ -66,7 +66,12 @@ public sealed class PrintBridge : IDisposable {
                     try { context.Response.StatusCode = 503; }
                     catch (InvalidOperationException) { }
                 }
-            } finally { context.Response.Close(); }
+            } finally {
+                // Closing throws when the client has already gone, and the loop must still serve
+                // the next request.
+                try { context.Response.Close(); }
+                catch (HttpListenerException) { }
+            }
         }
     }
     private static byte[] Read(HttpListenerRequest request, int maximum) {

@@ -252,11 +252,13 @@ internal sealed class PrinterWindow : Form
                 // The fixed port makes a second listener fail with HttpListenerException, which is
                 // reported as a busy port.
                 bridge = new PrintBridge(origins, selectedQueue, key, selectedPaper, 18758);
-                activeOrigin = origin;
                 activeOriginsKey = originsKey;
                 activeQueue = selectedQueue;
                 activePaper = selectedPaper;
             }
+            // The primary site can change while the origin set stays the same, so it is taken
+            // even when the bridge is kept.
+            activeOrigin = origin;
             if (save)
             {
                 // The copy is installed before saving, so the Run entry points at the per-user
