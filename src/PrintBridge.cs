@@ -33,7 +33,7 @@ public sealed class PrintBridge : IDisposable {
             listener.Close();
             throw;
         }
-        Task.Run(new Action(Listen));
+        Task.Run(Listen);
     }
     public static string NewKey() {
         var bytes = new byte[32];
