@@ -8,9 +8,7 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Security.AccessControl;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal sealed class PrinterWindow : Form
